@@ -44,7 +44,7 @@ namespace ExampleHost
             return list;
         }
 
-        static SingleAdapterIPOptionsRange ParseRange(string[] a, int first, out bool prefer)
+        static SingleAdapterIPOptionsRange ParseRange(string[] a, out bool prefer)
         {
             SingleAdapterIPOptionsRange options = new SingleAdapterIPOptionsRange();
             options.AdapterIp = IPAddress.Parse(a[1]);
@@ -56,9 +56,9 @@ namespace ExampleHost
                     prefer = true;
                 else if (a[i].StartsWith("blocked="))
                     options.BlockedIPs = ParseList(a[i].Substring(8)).ToArray();
-                else if (i == first)
+                else if (i == 3)
                     options.FirstIp = IPAddress.Parse(a[i]);
-                else if (i == first + 1)
+                else if (i == 4)
                     options.LastIp = IPAddress.Parse(a[i]);
             }
             return options;
@@ -88,40 +88,33 @@ namespace ExampleHost
                     list.AlgoInfoListIps = ParseList(a.Length > 3 ? string.Join(",", a, 3, a.Length - 3) : "");
                     return agent.ScanIPList(prio, list);
                 case "range":
-                    SingleAdapterIPOptionsRange range = ParseRange(a, 3, out prefer);
+                    SingleAdapterIPOptionsRange range = ParseRange(a, out prefer);
                     return agent.ScanIPRange(prio, range, prefer);
                 case "range4list":
-                    SingleAdapterIPOptionsRange range4 = ParseRange(a, 3, out prefer);
+                    SingleAdapterIPOptionsRange range4 = ParseRange(a, out prefer);
                     return agent.ScanIPRange4List(prio, range4, ParseList(a[5]), prefer);
+                case "table":
+                    foreach (ArpTableRow row in agent.GetArpTableList())
+                        Console.WriteLine("{0,-16} {1,-18} if={2} type={3}", row.Address, row.Mac, row.InterfaceIndex, row.EntryType);
+                    return AgentReturn.OK;
+                case "footprint":
+                    Footprint footprint = agent.GetFootprintTable(int.Parse(a[1]));
+                    Console.WriteLine("footprint {0}: {1} entries", footprint.Label, footprint.Entries.Count);
+                    foreach (IPMACEntry entry in footprint.Entries)
+                        Console.WriteLine("{0,-16} {1}", entry.Address, entry.Mac);
+                    return AgentReturn.OK;
+                case "alive":
+                    Console.WriteLine("alive: " + agent.GetAlive(true).State);
+                    return AgentReturn.OK;
+                case "state":
+                    Console.WriteLine("state={0} prio={1} aborttimeout={2} session={3} short={4}",
+                                      agent.GetState().State, agent.GetPrio().Prio, agent.GetAbortTimeout(),
+                                      agent.GetSessionID(), agent.GetShortSessionID());
+                    return AgentReturn.OK;
+                default:
+                    Console.WriteLine("unknown command: " + a[0]);
+                    return AgentReturn.FALSE;
             }
-
-            if (a[0] == "table")
-            {
-                foreach (ArpTableRow row in agent.GetArpTableList())
-                    Console.WriteLine("{0,-16} {1,-18} if={2} type={3}", row.Address, row.Mac, row.InterfaceIndex, row.EntryType);
-            }
-            else if (a[0] == "footprint")
-            {
-                Footprint footprint = agent.GetFootprintTable(int.Parse(a[1]));
-                Console.WriteLine("footprint {0}: {1} entries", footprint.Label, footprint.Entries.Count);
-                foreach (IPMACEntry entry in footprint.Entries)
-                    Console.WriteLine("{0,-16} {1}", entry.Address, entry.Mac);
-            }
-            else if (a[0] == "alive")
-            {
-                Console.WriteLine("alive: " + agent.GetAlive(true).State);
-            }
-            else if (a[0] == "state")
-            {
-                Console.WriteLine("state={0} prio={1} aborttimeout={2} session={3} short={4}",
-                                  agent.GetState().State, agent.GetPrio().Prio, agent.GetAbortTimeout(),
-                                  agent.GetSessionID(), agent.GetShortSessionID());
-            }
-            else
-            {
-                Console.WriteLine("unknown command: " + a[0]);
-            }
-            return AgentReturn.OK;
         }
 
         static void Main()

@@ -268,6 +268,19 @@ namespace ArpAgents.Tests
             WaitStop();
             Thread.Sleep(600);
             Assert.Contains("hit 10.231.0.2", cb.Debug);
+
+            // Switched off during a scan: neither the stop report nor debug text arrives.
+            cb.Stopped.Reset();
+            Assert.Equal(AgentReturn.OK, agent.ScanIPRange(Slow, Range(2, 10), false));
+            Assert.True(SpinWait.SpinUntil(() => Hits(cb.StopLabel + 1).Count == 1, 5000));
+            agent.SetEnableCallback(CallbackFlag.Disabled);
+            Thread.Sleep(300);
+            lock (cb) cb.Debug = "";
+            Assert.Equal(AgentReturn.OK, agent.Abort());
+            Assert.True(SpinWait.SpinUntil(() => State == AgentState.Completed, 5000));
+            Thread.Sleep(600);
+            Assert.False(cb.Stopped.IsSet);
+            Assert.Equal("", cb.Debug);
         }
 
         [Fact]
