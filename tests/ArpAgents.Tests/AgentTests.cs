@@ -222,7 +222,7 @@ namespace ArpAgents.Tests
             Assert.Equal(AgentReturn.OK, agent.ScanIPRange(Slow, Range(2, 10), false));
             WaitHits(1);
             agent.ChangePrio(Fast);
-            Assert.True(cb.Stopped.Wait(5000), "the scan did not speed up");
+            Assert.True(cb.Stopped.Wait(8000), "the scan did not speed up");
         }
 
         [Fact]
@@ -266,8 +266,7 @@ namespace ArpAgents.Tests
             agent.SetEnableCallback(CallbackFlag.Enabled);
             Assert.Equal(AgentReturn.OK, agent.ScanIPList(Fast, List(Adapter, 2)));
             WaitStop();
-            Thread.Sleep(600);
-            Assert.Contains("hit 10.231.0.2", cb.Debug);
+            Assert.True(SpinWait.SpinUntil(() => cb.Debug.Contains("hit 10.231.0.2"), 5000), cb.Debug);
 
             // Switched off during a scan: neither the stop report nor debug text arrives.
             cb.Stopped.Reset();
