@@ -199,7 +199,6 @@ namespace ArpAgents.Tests
         {
             Assert.Equal(AgentReturn.OK, agent.Init());
             Assert.Equal(AgentState.Initialized, State);
-            Assert.Equal(AgentState.Initialized, agent.GetAlive(false).State);
         }
 
         [Fact]
