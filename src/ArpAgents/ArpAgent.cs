@@ -59,6 +59,11 @@ namespace ArpAgents
         /// sets without taking a lock.
         /// </summary>
         volatile bool disposed;
+        /// <summary>
+        /// The thread of the last scan command; Dispose aborts its scan and waits for it before it
+        /// releases the worker and the host agent.
+        /// </summary>
+        System.Threading.Thread scanThread;
 
         internal ArpAgent(IAgentBaseMainProtected<IAgentArpCallback> i)
         {
@@ -183,6 +188,7 @@ namespace ArpAgents
              * thread has ended. */
             workerThread.Name = "ARP-Worker IP-list";
             workerThread.IsBackground = true;
+            scanThread = workerThread;
             workerThread.Start();
             // OK here only means that the thread started; the scan's own result arrives through
             // the stop report.
@@ -277,6 +283,7 @@ namespace ArpAgents
              * thread has ended. */
             workerThread.Name = "ARP-Worker IP-Range + List";
             workerThread.IsBackground = true;
+            scanThread = workerThread;
             workerThread.Start();
             return AgentReturn.OK;
             #endregion
@@ -358,6 +365,7 @@ namespace ArpAgents
              * thread has ended. */
             workerThread.Name = "ARP-Worker IP-Range";
             workerThread.IsBackground = true;
+            scanThread = workerThread;
             workerThread.Start();
             return AgentReturn.OK;
             #endregion
@@ -714,13 +722,15 @@ namespace ArpAgents
         public IAgentArpCallback GetCallbackInstance()
         {
             // After Dispose this logs and returns null instead of calling callbackAgent, which
-            // Dispose has set to null; callers must handle the null.
-            if (this.disposed)
+            // Dispose sets to null; the field is read once, so a Dispose on another thread can't
+            // null it between the check and the call. Callers must handle the null.
+            IAgentBaseMainProtected<IAgentArpCallback> agent = this.callbackAgent;
+            if (this.disposed || agent == null)
             {
                 PrintErrorMsg(string.Format("GetCallbackInstance called on a disposed agent.", new object[0]));
                 return null;
             }
-            return this.callbackAgent.GetCallbackInstance();
+            return agent.GetCallbackInstance();
         }
 
         #endregion
@@ -729,9 +739,15 @@ namespace ArpAgents
 
         public void Dispose()
         {
-            // The flag is set first, so a concurrent GetCallbackInstance stops before the
-            // references below are cleared.
+            // The flag is set first, so a later GetCallbackInstance returns null. A running scan
+            // is aborted and its thread ends, with its stop reports, before the worker and the
+            // references below are released.
             this.disposed = true;
+            if (scanThread != null && scanThread.IsAlive)
+            {
+                worker.Abort();
+                scanThread.Join();
+            }
 
             if (worker != null)
             {

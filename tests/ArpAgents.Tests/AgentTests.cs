@@ -256,6 +256,16 @@ namespace ArpAgents.Tests
         }
 
         [Fact]
+        public void DisposeEndsTheRunningScanFirst()
+        {
+            Assert.Equal(AgentReturn.OK, agent.ScanIPRange(Slow, Range(2, 10), false));
+            WaitHits(1);
+            ((IDisposable)agent).Dispose();
+            Assert.True(cb.Stopped.IsSet);
+            Assert.Equal(AgentState.Completed, host.GetState().State);
+        }
+
+        [Fact]
         public void DebugTextFollowsTheCallbackSwitch()
         {
             agent.SetEnableCallback(CallbackFlag.Disabled);
