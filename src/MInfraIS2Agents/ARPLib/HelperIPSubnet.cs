@@ -69,8 +69,7 @@ namespace MInfraIS2Agents.ARPLib
         #region private helperevaluators
         protected UInt32 GetBroadcast(UInt32 networkNetworkOrder, UInt32 wildcardNetworkOrder)
         {
-            UInt32 ret = networkNetworkOrder | wildcardNetworkOrder;
-            return ret;
+            return networkNetworkOrder | wildcardNetworkOrder;
         }
 
         protected UInt32 GetWildcard(int prefix)
@@ -78,16 +77,14 @@ namespace MInfraIS2Agents.ARPLib
             int i = 32 - prefix;
             // Two to the power of the host bit count, minus one, sets every host bit: prefix 24
             // gives 2^8 - 1 = 255.
-            UInt32 ret = (UInt32)Math.Pow(2, i) - 1;
-            return ret;
+            return (UInt32)Math.Pow(2, i) - 1;
         }
 
         protected UInt32 GetNetworkNetworkOrder(IPAddress ip, IPAddress sub)
         {
             UInt32 nip = ToNetworkOrderUInt(ip);
             UInt32 nsub = ToNetworkOrderUInt(sub);
-            UInt32 ret = nip & nsub;
-            return ret;
+            return nip & nsub;
         }
 
         protected int GetPrefix(IPAddress sub)
@@ -196,12 +193,12 @@ namespace MInfraIS2Agents.ARPLib
             return counter;
         }
 
-        #region IP>m_network order>IP conversions
+        #region IP>network order>IP conversions
         internal IPAddress NextAddress(IPAddress i)
         {
-            UInt32 ipHostOrder = ToNetworkOrderUInt(i);
-            ipHostOrder++;
-            IPAddress ip = UIntNetworkOrder2IP(ipHostOrder);
+            UInt32 ipNetworkOrder = ToNetworkOrderUInt(i);
+            ipNetworkOrder++;
+            IPAddress ip = UIntNetworkOrder2IP(ipNetworkOrder);
 
             /* Increment till the last 8 Bits are not zero */
             if (ip.GetAddressBytes()[3] == 0 ||
@@ -214,9 +211,9 @@ namespace MInfraIS2Agents.ARPLib
 
         internal IPAddress PreviousAddress(IPAddress i)
         {
-            UInt32 ipHostOrder = ToNetworkOrderUInt(i);
-            ipHostOrder--;
-            IPAddress ip = UIntNetworkOrder2IP(ipHostOrder);
+            UInt32 ipNetworkOrder = ToNetworkOrderUInt(i);
+            ipNetworkOrder--;
+            IPAddress ip = UIntNetworkOrder2IP(ipNetworkOrder);
 
             /* Decrement till the last 8 Bits are not zero */
             if (ip.GetAddressBytes()[3] == 0 ||
@@ -250,8 +247,7 @@ namespace MInfraIS2Agents.ARPLib
             // ToLittleEndianInt puts the first octet lowest; on a little-endian machine
             // HostToNetworkOrder swaps the bytes so that the first octet becomes most significant,
             // making integer order match address order.
-            UInt32 ret = (UInt32)IPAddress.HostToNetworkOrder(ToLittleEndianInt(i));
-            return ret;
+            return (UInt32)IPAddress.HostToNetworkOrder(ToLittleEndianInt(i));
         }
 
         /// <summary>
@@ -268,7 +264,6 @@ namespace MInfraIS2Agents.ARPLib
             adrReversed = adrReversed + ((UInt32)tmp[2] << 16);
             adrReversed = adrReversed + ((UInt32)tmp[1] << 8);
             adrReversed = adrReversed + tmp[0];
-            tmp = null;
             return (int)adrReversed;
         }
 
@@ -282,7 +277,7 @@ namespace MInfraIS2Agents.ARPLib
             // Reverses ToNetworkOrderUInt: the swap restores the byte layout that the
             // IPAddress(long) constructor reads, with the first octet in the low byte.
             UInt32 ipHostOrder = (UInt32)IPAddress.NetworkToHostOrder((int)ip);
-            return new IPAddress((long)ipHostOrder);
+            return new IPAddress(ipHostOrder);
         }
         #endregion
 
