@@ -1,6 +1,6 @@
 /*
  * Reads the ARP table into ArpTableRow objects and removes single entries, over the IP Helper
- * imports declared in AgentArpMainHelperIP.cs.
+ * imports declared in IpHlpNativeImports.cs.
  */
 using System;
 using System.Net;

@@ -22,7 +22,7 @@
 #define ERROR_NO_DATA 232
 #define ERROR_NOT_FOUND 1168
 
-/* The layout of IpNetRow in AgentArpMainHelperIP.cs. */
+/* The layout of IpNetRow in IpHlpNativeImports.cs. */
 typedef struct {
     uint32_t dwIndex;
     uint32_t dwPhysAddrLen;
