@@ -148,7 +148,7 @@ namespace ArpAgents
                                                           // sends neither the start nor the stop signal.
                                                           if (isBlocking && worker.m_memberEnableCallback)
                                                           {
-                                                              IAgentArpCallback cb = (IAgentArpCallback)this.callbackAgent.GetCallbackInstance();
+                                                              IAgentArpCallback cb = this.callbackAgent.GetCallbackInstance();
                                                               cb.Arp_SendScanStart();
                                                           }
                                                           #endregion
@@ -169,7 +169,7 @@ namespace ArpAgents
 
                                                           if (isBlocking && worker.m_memberEnableCallback)
                                                           {
-                                                              IAgentArpCallback cb = (IAgentArpCallback)this.callbackAgent.GetCallbackInstance();
+                                                              IAgentArpCallback cb = this.callbackAgent.GetCallbackInstance();
                                                               // The stop report carries the worker's global result
                                                               // converted to the host's type, the worker's state,
                                                               // the progress label and the total count.
@@ -218,9 +218,9 @@ namespace ArpAgents
                     return hr;
                 }
 
-                // CheckParameterAdaterIPOptionsRange may replace options through ref; this check
+                // CheckParameterAdapterIPOptionsRange may replace options through ref; this check
                 // and CheckPrio each end the call on a non-OK result before any thread starts.
-                hr = this.CheckParameterAdaterIPOptionsRange(ref options);
+                hr = this.CheckParameterAdapterIPOptionsRange(ref options);
                 if (hr != AgentReturn.OK)
                 {
                     return hr;
@@ -246,7 +246,7 @@ namespace ArpAgents
                                                           #region init
                                                           if (isBlocking && worker.m_memberEnableCallback)
                                                           {
-                                                              IAgentArpCallback cb = (IAgentArpCallback)this.callbackAgent.GetCallbackInstance();
+                                                              IAgentArpCallback cb = this.callbackAgent.GetCallbackInstance();
                                                               cb.Arp_SendScanStart();
                                                           }
                                                           #endregion
@@ -266,7 +266,7 @@ namespace ArpAgents
                                                           this.callbackAgent.SetState(AgentState.Stopping);
                                                           if (isBlocking && worker.m_memberEnableCallback)
                                                           {
-                                                              IAgentArpCallback cb = (IAgentArpCallback)this.callbackAgent.GetCallbackInstance();
+                                                              IAgentArpCallback cb = this.callbackAgent.GetCallbackInstance();
                                                               cb.Arp_SendScanStop(worker.m_agentReturnGlobal.ToFendavelAgentReturn(),
                                                                                   worker.WorkerStatusProp,
                                                                                   worker.GetProgressLabelIPList(),
@@ -307,7 +307,7 @@ namespace ArpAgents
                     return hr;
                 }
 
-                hr = this.CheckParameterAdaterIPOptionsRange(ref options);
+                hr = this.CheckParameterAdapterIPOptionsRange(ref options);
                 if (hr != AgentReturn.OK)
                 {
                     return hr;
@@ -332,7 +332,7 @@ namespace ArpAgents
                                                           #region init
                                                           if (isBlocking && worker.m_memberEnableCallback)
                                                           {
-                                                              IAgentArpCallback cb = (IAgentArpCallback)this.callbackAgent.GetCallbackInstance();
+                                                              IAgentArpCallback cb = this.callbackAgent.GetCallbackInstance();
                                                               cb.Arp_SendScanStart();
                                                           }
                                                           #endregion
@@ -349,7 +349,7 @@ namespace ArpAgents
                                                           this.callbackAgent.SetState(AgentState.Stopping);
                                                           if (isBlocking && worker.m_memberEnableCallback)
                                                           {
-                                                              IAgentArpCallback cb = (IAgentArpCallback)this.callbackAgent.GetCallbackInstance();
+                                                              IAgentArpCallback cb = this.callbackAgent.GetCallbackInstance();
                                                               cb.Arp_SendScanStop(worker.m_agentReturnGlobal.ToFendavelAgentReturn(),
                                                                                   worker.WorkerStatusProp,
                                                                                   worker.GetProgressLabelIPList(),
@@ -559,7 +559,7 @@ namespace ArpAgents
                             // options.
                             this.adapterOptions.BlockedIPs = this.blockedIps;
                             this.scanRunning = true;
-                            bool hr = this.worker.Init(prio, adapterOptions, false);
+                            this.worker.Init(prio, adapterOptions, false);
                         }
                         return true;
                     }
@@ -727,7 +727,7 @@ namespace ArpAgents
             IAgentBaseMainProtected<IAgentArpCallback> agent = this.callbackAgent;
             if (this.disposed || agent == null)
             {
-                PrintErrorMsg(string.Format("GetCallbackInstance called on a disposed agent.", new object[0]));
+                PrintErrorMsg("GetCallbackInstance called on a disposed agent.");
                 return null;
             }
             return agent.GetCallbackInstance();

@@ -21,7 +21,7 @@ namespace ArpAgents
         /// </summary>
         /// <param name="options"></param>
         /// <returns></returns>
-        private AgentReturn CheckParameterAdaterIPOptionsRange(ref SingleAdapterIPOptionsRange options)
+        private AgentReturn CheckParameterAdapterIPOptionsRange(ref SingleAdapterIPOptionsRange options)
         {
             if (options == null || options.AdapterIp == null || options.Subnetmask == null)
             {

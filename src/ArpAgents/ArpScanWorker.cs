@@ -3,7 +3,7 @@
  * agent interface it reports through, sets both ARP-table write flags, marks itself Uninitialized,
  * and then announces its capabilities and an abort timeout to that agent. Dispose unhooks and
  * disposes the log timer, closes the completion event, and drops the entry lists and the agent
- * reference. After that, ManualEvent recreates the event on demand.
+ * reference. After that, DoneEvent recreates the event on demand.
  */
 using System;
 using System.Collections.Generic;
@@ -25,7 +25,7 @@ namespace ArpAgents
     {
         #region members and c'tor
         /// <summary>
-        /// Volatile, so a replacement made by ManualEvent or the null set by Dispose is seen on
+        /// Volatile, so a replacement made by DoneEvent or the null set by Dispose is seen on
         /// every thread.
         /// </summary>
         private volatile AutoResetEvent m_doneEvent = new AutoResetEvent(false);
@@ -35,10 +35,10 @@ namespace ArpAgents
         private IAgentBaseMainProtected<IAgentArpCallback> m_ifAgentBase;
 
         /// <summary>
-        /// Also handed to the agent as the abort timeout; ArpAgent.SetAbortTimeout treats its value
+        /// Handed to the agent as the abort timeout; ArpAgent.SetAbortTimeout treats its value
         /// as milliseconds, so 30000 means 30 seconds.
         /// </summary>
-        private int              m_sleepAfterHit = 30000;
+        private int              m_abortTimeout = 30000;
         private System.Object    m_lockThis = new System.Object();
         private bool             m_writeToArpTableOut;
         private bool             m_writeToArpTableIn;
@@ -72,14 +72,14 @@ namespace ArpAgents
 
             if (this.m_ifAgentBase != null)
             {
-                this.m_ifAgentBase.SetAbortTimeout(m_sleepAfterHit);
+                this.m_ifAgentBase.SetAbortTimeout(m_abortTimeout);
             }
         }
 
         /// <summary>
         /// Gets an autoresetevent
         /// </summary>
-        private AutoResetEvent ManualEvent
+        private AutoResetEvent DoneEvent
         {
             get
             {

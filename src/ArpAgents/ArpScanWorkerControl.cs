@@ -77,7 +77,7 @@ namespace ArpAgents
             }
             m_abortRequested = true;
             Log("abort requested");
-            ManualEvent.Set();
+            DoneEvent.Set();
             return AgentReturn.OK;
         }
 
@@ -102,7 +102,7 @@ namespace ArpAgents
             }
             m_pauseRequested = false;
             SetAgentState(AgentState.Working, true);
-            ManualEvent.Set();
+            DoneEvent.Set();
             return AgentReturn.OK;
         }
 

@@ -290,7 +290,7 @@ namespace ArpAgents
         {
             while (m_pauseRequested && !m_abortRequested)
             {
-                ManualEvent.WaitOne();
+                DoneEvent.WaitOne();
             }
             return !m_abortRequested;
         }
